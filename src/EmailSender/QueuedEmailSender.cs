@@ -12,7 +12,7 @@ namespace CommonHandlers.EmailSender
     /// locking ToSend. ToSend[0] is the message in flight and stays at the head until its
     /// SendCompleted arrives.
     /// </summary>
-    public class QueuedEmailSender
+    public class QueuedEmailSender : IEmailSender
     {
         /// <summary>
         /// IDLE means nothing is in flight. SENDING means ToSend[0] is being sent. CANCELLING waits
@@ -94,7 +94,10 @@ namespace CommonHandlers.EmailSender
                     _debugLog.Write(0, "EmailSender", "MessageSent:" + this_msg.Subject);
                     ToSend.RemoveAt(0);
                 }
-                State = STATE.IDLE;
+                // Mono's SmtpClient refuses a new SendAsync until its SendCompleted handlers have
+                // returned, so the next message goes through a new client with the same parameters.
+                if (State != STATE.IDLE)
+                    this.OnEnterCancelled();
             }
             this.CheckQueue();
         }
