@@ -74,8 +74,9 @@ namespace CommonHandlers.EmailSender
             {
                 var this_msg = ToSend[0];
                 // A cancelled message is not removed, so CheckQueue below resends it through the
-                // rebuilt client.
-                if (e.Cancelled)
+                // rebuilt client. Mono reports a cancelled send as one that completed, so any
+                // completion while CANCELLING counts as the cancelled one.
+                if (e.Cancelled || State == STATE.CANCELLING)
                 {
                     if (State != STATE.CANCELLING)
                         _debugLog.AssertAndLog("Wrong cancel process", null);                    

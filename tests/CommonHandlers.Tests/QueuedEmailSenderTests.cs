@@ -169,5 +169,27 @@ namespace CommonHandlers.Tests
                 silent.Stop();
             }
         }
+
+        [Fact]
+        public void ServerParamsSetDuringASendTakeEffectAndTheMessageIsResent()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var sender = Sender(((IPEndPoint)silent.LocalEndpoint).Port);
+                sender.Queue("a@example.com", "in flight", "body", null);
+                var param = Params(_smtp.Configuration.Port);
+                using (silent.AcceptTcpClient())
+                    sender.ServerParams = param;
+
+                Assert.Equal("in flight", Received(1)[0].Subject);
+                Assert.Same(param, sender.ServerParams);
+            }
+            finally
+            {
+                silent.Stop();
+            }
+        }
     }
 }
