@@ -8,8 +8,8 @@ using System.ComponentModel;
 namespace CommonHandlers.EmailSender
 {    
     /// <summary>
-    /// Sends queued messages one at a time through a single SmtpClient, and all state is guarded by
-    /// locking ToSend. ToSend[0] is the message in flight and stays at the head until its
+    /// Sends queued messages one at a time through one SmtpClient at a time, and all state is
+    /// guarded by locking ToSend. ToSend[0] is the message in flight and stays at the head until its
     /// SendCompleted arrives.
     /// </summary>
     public class QueuedEmailSender : IEmailSender
