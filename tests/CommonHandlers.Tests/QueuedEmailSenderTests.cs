@@ -166,6 +166,8 @@ namespace CommonHandlers.Tests
             }
             finally
             {
+                // Stopped here, not in Dispose: xunit waits for the sends in flight to end before
+                // the test ends, and they end only when the listener goes.
                 silent.Stop();
             }
         }
