@@ -72,7 +72,10 @@ namespace CommonHandlers.EmailSender
                 mm.Attachments.Add(attachment);
             }
             SetRecepientsInMsg(to, mm);
-            sender.SendMail(mm, SendType.Queue, CancellationToken.None);
+            // A message with no valid recipient, such as a notification with no address set, is
+            // not queued.
+            if (mm.To.Count != 0)
+                sender.SendMail(mm, SendType.Queue, CancellationToken.None);
         }
 
         /// <summary>

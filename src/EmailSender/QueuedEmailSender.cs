@@ -107,14 +107,18 @@ namespace CommonHandlers.EmailSender
         {
             lock (ToSend)
             {
-                if (State == STATE.IDLE && ToSend.Count != 0)
+                while (State == STATE.IDLE && ToSend.Count != 0)
                 {
                     var msg = ToSend[0];
-                    // If SendAsync throws, State stays IDLE and the message stays queued until the
-                    // next Queue call or completion retries it.
+                    // If SendAsync throws, the message is dropped like a failed send and the next
+                    // one is tried.
                     if (this.AsyncSend(msg))
                     {
                         State = STATE.SENDING;                        
+                    }
+                    else
+                    {
+                        ToSend.RemoveAt(0);
                     }
                 }
             }

@@ -75,6 +75,7 @@ namespace CommonHandlers.Tests
         public void QueuedMessagesArriveInOrder()
         {
             var sender = Sender(_smtp.Configuration.Port);
+            sender.Queue(" ; not an address", "nowhere", "body", null);
             sender.Queue("a@example.com; ;b@example.com", "first", "body one", null);
             sender.Queue("c@example.com", "Line1\r\nLine2" + new string('x', 243) + " " + new string('y', 44), "body two", null);
 
