@@ -193,30 +193,30 @@ namespace CommonHandlers.EmailReceiver
             msg = String.Empty;
             try
             {
-                var b = _pop3Client.GetMessageAsBytes(msg_num);
+                var bytes = _pop3Client.GetMessageAsBytes(msg_num);
                 // Used for Coding.DEFAULT.
-                var enc_win1251 = Encoding.Default;
+                var encoding = Encoding.Default;
                 switch (_coding)
                 {
                     case Coding.KOI8:
-                        enc_win1251 = Encoding.GetEncoding("koi8-r");
+                        encoding = Encoding.GetEncoding("koi8-r");
                         break;
                     case Coding.WINDOWS_1251:
-                        enc_win1251 = Encoding.GetEncoding("windows-1251");                        
+                        encoding = Encoding.GetEncoding("windows-1251");                        
                         break;
                     case Coding.UTF8:
-                        enc_win1251 = Encoding.UTF8;
+                        encoding = Encoding.UTF8;
                         break;
                     case Coding.UTF16_LE:
-                        enc_win1251 = Encoding.Unicode;
+                        encoding = Encoding.Unicode;
                         break;
                     case Coding.UTF16_BE:
-                        enc_win1251 = Encoding.BigEndianUnicode;
+                        encoding = Encoding.BigEndianUnicode;
                         break;
                 }
                 // With the built-in encodings, bytes invalid for the chosen charset become
                 // replacement characters instead of throwing.
-                return enc_win1251.GetString(b);                
+                return encoding.GetString(bytes);                
             }
             catch (Exception ex)
             {
