@@ -50,19 +50,19 @@ namespace CommonHandlers.EmailSender
 
         SmtpClient SmtpTarget = new SmtpClient();
         private List<MailMessage> ToSend = new List<MailMessage>();
-        private System.Net.Mail.SendCompletedEventHandler onSentDelegate;
+        private SendCompletedEventHandler onSentDelegate;
         IDebugLogWrapper _debugLog;
 
         public QueuedEmailSender( IDebugLogWrapper debug_log )
         {
             _debugLog = debug_log;
 
-            onSentDelegate = new System.Net.Mail.SendCompletedEventHandler(OnMailSent);
+            onSentDelegate = new SendCompletedEventHandler(OnMailSent);
             SmtpTarget.SendCompleted += onSentDelegate;
 
         }
 
-        void OnMailSent(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
+        void OnMailSent(object sender, AsyncCompletedEventArgs e)
         {
             // AsyncSend passes this sender as UserState. Any other state is logged and ignored.
             if (!(e.UserState is QueuedEmailSender))
@@ -215,7 +215,7 @@ namespace CommonHandlers.EmailSender
             {
                 msg.From = new MailAddress("solrovan@example.com");
             }
-            msg.Headers.Add("Message-ID", $"<{Guid.NewGuid().ToString()}@{"notify.solrovan.ru"}>");
+            msg.Headers.Add("Message-ID", $"<{Guid.NewGuid()}@notify.solrovan.ru>");
             if ( send_type == SendType.Queue)
             {
                 Queue(msg);
@@ -249,8 +249,7 @@ namespace CommonHandlers.EmailSender
         /// </summary>
         private void SendBlocking(MailMessage msg, CancellationToken ct)
         {
-            var sender = createClient(ParamsToSet);            
-            using (sender)
+            using (var sender = createClient(ParamsToSet))
             {
                 Exception resultException = null;
                 sender.SendCompleted += (obj, e) =>
@@ -274,24 +273,16 @@ namespace CommonHandlers.EmailSender
                 };
                 // Cancelling ct cancels the SMTP send, and the registration is removed when the
                 // using block ends.
-                Action action = () => { sender.SendAsyncCancel(); };
-                using (var cancellationRegistration = ct.Register(action))
+                using (var cancellationRegistration = ct.Register(() => sender.SendAsyncCancel()))
                 {
-                    try
+                    var task = sender.SendMailAsync(msg);                        
+                    // Polls every 50 ms. If the task faulted or was cancelled, Wait throws an
+                    // AggregateException to the caller.
+                    do
                     {
-                        var task = sender.SendMailAsync(msg);                        
-                        // Polls every 50 ms. If the task faulted or was cancelled, Wait throws an
-                        // AggregateException to the caller.
-                        do
-                        {
-                            Thread.Sleep(50);
-                        }
-                        while (!task.Wait(0));
+                        Thread.Sleep(50);
                     }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
+                    while (!task.Wait(0));
                     if (resultException != null)
                         throw resultException;
                 }
